@@ -162,6 +162,7 @@ public sealed class LauncherApi : IBuildSource, IDisposable
             }
 
             if (received != expectedSize) throw new InvalidDataException("The downloaded file was incomplete.");
+            await output.DisposeAsync();
             File.Move(temp, target, overwrite: true);
         }
         catch
